@@ -1,0 +1,4 @@
+using Excel = Microsoft.Office.Interop.Excel;
+namespace Microsoft.Office.Interop.Excel
+{
+}
