@@ -9,7 +9,7 @@ using System.Runtime.Serialization.Json;
 using System.Text;
 using System.Xml.Linq;
 using raldeVik;
-using ZDOM;
+using static draneZa.ZDOM;
 
 namespace draneZa
 {

@@ -1,6 +1,6 @@
 namespace raldeVik
 {
-    public class FormVisualizer : System.Windows.Forms.Form
+    public partial class FormVisualizer : System.Windows.Forms.Form
     {
         /// <summary>
         ///  Required designer variable.

@@ -2,7 +2,7 @@ using System;
 using System.Security.Principal;
 using System.Windows.Forms;
 using draneZa;
-using draneZa.GeneralPurpose;
+using static draneZa.GeneralPurpose;
 using raldeVik;
 
 using Window = Microsoft.Office.Interop.Excel.Window;
@@ -15,9 +15,10 @@ namespace solleDex
         /// Metodo principale per eseguire il Refresh di un singolo foglio
         /// in base ai dati di Login e di WS del foglio stesso
         /// </summary>
-        public static void Go()
+        /// <param name="ShowEsito">false: il messaggio di Refresh eseguito non viene mostrato</param>
+        public static void Go(bool ShowEsito = true)
         {
-            wsCatalog StoredWS = null;
+            WsCatalog StoredWS = null;
             string CookieLoginPath = Application.LocalUserAppDataPath + "\\zTOcookieLogin_" + WindowsIdentity.GetCurrent().Name.Replace("\\", "_") + ".xml";
             CookieLogin CL = new CookieLogin();
             string CL_ErrorMessage;
@@ -33,9 +34,10 @@ namespace solleDex
                     string LoginName = "usws_bloginWS";
                     object LoginResult = new object();
                     string LoginErrorMessage;
-                    if (zProxy.ServiceCall(LoginUrl, LoginName, CL.User, CL.Password, CL.Environment, null, out LoginResult, out LoginErrorMessage))
+                    string LoginFilters;
+                    if (ZProxy.ServiceCall(LoginUrl, LoginName, CL.User, CL.Password, CL.Environment, null, null, out LoginResult, out LoginErrorMessage, out LoginFilters, 0))
                     {
-                        bLogin BL = new bLogin();
+                        BLogin BL = new BLogin();
                         // The login reply is split into pairs, with "|" between pairs and ":"
                         // between key and value. When it can't be read, the method stops without
                         // any message.
@@ -48,15 +50,14 @@ namespace solleDex
                             // The catalog call reuses the login result and error variables, so a
                             // failure message shown below comes from this call, not from the
                             // login.
-                            if (zProxy.ServiceCall(ListUrl, LoginName, CL.User, CL.Password, CL.Environment, null, out LoginResult, out LoginErrorMessage))
+                            if (ZProxy.ServiceCall(ListUrl, LoginName, CL.User, CL.Password, CL.Environment, null, null, out LoginResult, out LoginErrorMessage, out LoginFilters, 0))
                             {
                                 string xml = LoginResult.ToString();
                                 // A catalog reply without an XML declaration is treated as a bare
                                 // list of elements and wrapped in a single services root so it
-                                // loads as one document. A reply shorter than five characters
-                                // makes Substring throw here.
-                                if (xml.Substring(0,5).ToLower() != "<?xml") xml = "<?xml version=\"1.0\"?><services>" + xml + "</services>";
-                                StoredWS = new wsCatalog();
+                                // loads as one document.
+                                if (!xml.ToLower().StartsWith("<?xml")) xml = "<?xml version=\"1.0\"?><services>" + xml + "</services>";
+                                StoredWS = new WsCatalog();
                                 string CatalogMessage = StoredWS.LoadCatalog(xml);
                                 if (CatalogMessage == "")
                                 {
@@ -99,7 +100,7 @@ namespace solleDex
                                     if (Procedure != "" && WS != "")
                                     {
                                         // INIZIO RICERCA WS
-                                        wsDescription SelectedWs = StoredWS.Find(Procedure, WS);
+                                        WsDescription SelectedWs = StoredWS.Find(Procedure, WS);
                                         // Null means the saved service is not in this user's
                                         // catalog, for example because it was never granted or has
                                         // since been withdrawn.
@@ -108,8 +109,7 @@ namespace solleDex
                                             string ResultMessage = "";
                                             string XMLResult = WizardForm.wsExecute(SelectedWs, CL, out ResultMessage);
                                             // An empty message is the only success signal from the
-                                            // run; on failure this branch shows nothing, so the
-                                            // outcome is silent.
+                                            // run; on failure its message is shown.
                                             if (ResultMessage == "")
                                             {
                                                 // INIZIO ESECUZIONE
@@ -140,13 +140,18 @@ namespace solleDex
                                                         // duplicate.
                                                         WSF.CustomProperties[n_Properties].Value = LastUpdate;
                                                     }
-                                                    System.Windows.Forms.MessageBox.Show("Refresh correttamente eseguito!!", "ATTENZIONE!!");
+                                                    if (ShowEsito)
+                                                        System.Windows.Forms.MessageBox.Show("Refresh correttamente eseguito!!", "ATTENZIONE!!");
                                                     // FINE ESECUZIONE
                                                 }
                                                 else
                                                 {
                                                     System.Windows.Forms.MessageBox.Show(ResultMessage, "ATTENZIONE!!");
                                                 }
+                                            }
+                                            else
+                                            {
+                                                System.Windows.Forms.MessageBox.Show(ResultMessage, "ATTENZIONE!!");
                                             }
                                         }
                                         else
