@@ -65,6 +65,10 @@ namespace Tests
 
         public PortalRun(bool withData = true)
         {
+            // Mono's web client resumes on the caller's synchronization context; a WinForms one would
+            // wait for the UI thread that waits for the reply, so calls made from forms keep none.
+            WindowsFormsSynchronizationContext.AutoInstall = false;
+            System.Threading.SynchronizationContext.SetSynchronizationContext(null);
             Directory.CreateDirectory(Folder);
             File.WriteAllText(Path.Combine(Folder, "users.csv"), "mrossi;Segreta1;AZ01\n");
             if (withData)

@@ -22,6 +22,9 @@ namespace ExcelHost
                 Console.WriteLine("Uso: ExcelHost.exe URL_PORTALE UTENTE PASSWORD AZIENDA PROCEDURA SERVIZIO [FILTERS] [i=valore ...]");
                 return 1;
             }
+            // Mono's web client resumes on the caller's synchronization context; a WinForms one would
+            // wait for the UI thread that waits for the portal's reply, so this host keeps none.
+            WindowsFormsSynchronizationContext.AutoInstall = false;
             var cookie = new GeneralPurpose.CookieLogin { PortalUrl = args[0], User = args[1], Password = args[2], Environment = args[3] };
             cookie.Write(Application.LocalUserAppDataPath + "\\zTOcookieLogin_" + WindowsIdentity.GetCurrent().Name.Replace("\\", "_") + ".xml");
 

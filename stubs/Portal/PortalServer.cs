@@ -26,6 +26,7 @@ namespace Portal
         private const string TransferGet = "http://schemas.xmlsoap.org/ws/2004/09/transfer/Get";
 
         private readonly HttpListener listener = new HttpListener();
+        private volatile bool stopped;
         private readonly string dataFolder;
         public readonly string Url;
 
@@ -54,12 +55,12 @@ namespace Portal
             listener.Start();
             new Thread(() =>
             {
-                while (listener.IsListening)
+                while (!stopped)
                 {
                     try
                     {
                         HttpListenerContext context = listener.GetContext();
-                        ThreadPool.QueueUserWorkItem(_ => Answer(context));
+                        new Thread(() => Answer(context)) { IsBackground = true }.Start();
                     }
                     catch (Exception)
                     {
@@ -70,6 +71,7 @@ namespace Portal
 
         public void Dispose()
         {
+            stopped = true;
             listener.Close();
         }
 
@@ -97,13 +99,23 @@ namespace Portal
             return File.ReadAllLines(file).Where(l => l.Trim() != "").Select(l => l.Split(';')).ToArray();
         }
 
-        /// <summary>The service's own parameters: the header labels that start with '?'.</summary>
-        private string[] Parameters(string name)
+        /// <summary>The service's own parameters, the header labels that start with '?', with their XML types.</summary>
+        private KeyValuePair<string, string>[] Parameters(string name)
         {
             DataService service = Find(name);
             if (service == null)
-                return new string[0];
-            return ReadCsv(service.File)[0].Where(h => h.StartsWith("?")).Select(h => h.Substring(1).Split(':')[0]).ToArray();
+                return new KeyValuePair<string, string>[0];
+            return ReadCsv(service.File)[0].Where(h => h.StartsWith("?")).Select(h => new KeyValuePair<string, string>(h.Substring(1).Split(':')[0], XmlType(TypeOf(h)))).ToArray();
+        }
+
+        private static int TypeOf(string header)
+        {
+            return header.Contains(':') ? int.Parse(header.Split(':')[1]) : 12;
+        }
+
+        private static string XmlType(int type)
+        {
+            return type == 91 ? "xsd:dateTime" : type == 4 ? "xsd:double" : type == 16 ? "xsd:boolean" : "xsd:string";
         }
 
         private void Answer(HttpListenerContext context)
@@ -123,7 +135,7 @@ namespace Portal
                     Reply(context, 200, "text/xml; charset=utf-8", Envelope(new XElement(Ns(name) + (name + "_QueryResponse"),
                         new XElement(Ns(name) + (name + "_QueryResult"), Call(name, body)))));
             }
-            catch (UnauthorizedAccessException ex)
+            catch (Exception ex)
             {
                 Reply(context, 500, "text/xml; charset=utf-8", Envelope(new XElement(Soap11 + "Fault",
                     new XElement("faultcode", "soap:Client"), new XElement("faultstring", ex.Message))));
@@ -155,8 +167,8 @@ namespace Portal
         {
             XNamespace tns = Ns(name);
             string operation = name + "_Query";
-            var inputs = new[] { "m_UserName", "m_Password", "m_Company" }.Concat(Parameters(name))
-                .Select(p => new XElement(Xsd + "element", new XAttribute("name", p), new XAttribute("type", "xsd:string"), new XAttribute("minOccurs", "0")));
+            var inputs = new[] { "m_UserName", "m_Password", "m_Company" }.Select(p => new KeyValuePair<string, string>(p, "xsd:string")).Concat(Parameters(name))
+                .Select(p => new XElement(Xsd + "element", new XAttribute("name", p.Key), new XAttribute("type", p.Value)));
             Func<string, XElement> wrapper = (element) => new XElement(Xsd + "element", new XAttribute("name", element),
                 new XElement(Xsd + "complexType", new XElement(Xsd + "sequence", element == operation ? inputs :
                     new[] { new XElement(Xsd + "element", new XAttribute("name", operation + "Result"), new XAttribute("type", "xsd:string"), new XAttribute("minOccurs", "0")) })));
@@ -218,17 +230,34 @@ namespace Portal
             return WebRowSet(Find(name).File, arg);
         }
 
+        /// <summary>An empty date comes as 01/01/1800, the client's default.</summary>
+        private static bool Given(string value, int type)
+        {
+            return value != "" && !(type == 91 && value.StartsWith("1800-01-01"));
+        }
+
+        private static bool Same(string column, string value, int type)
+        {
+            if (type == 91)
+                return column == value.Substring(0, 10);
+            if (type == 4)
+                return double.Parse(column, CultureInfo.InvariantCulture) == double.Parse(value, CultureInfo.InvariantCulture);
+            if (type == 16)
+                return bool.Parse(column) == bool.Parse(value);
+            return column == value;
+        }
+
         /// <summary>The rows where each non-empty parameter equals its column, as a webRowSet.</summary>
         private static string WebRowSet(string file, Func<string, string> arg)
         {
             string[][] lines = ReadCsv(file);
             string[] labels = lines[0].Select(h => h.Split(':')[0].TrimStart('?')).ToArray();
-            int[] types = lines[0].Select(h => h.Contains(':') ? int.Parse(h.Split(':')[1]) : 12).ToArray();
-            int[] filtered = Enumerable.Range(0, labels.Length).Where(i => lines[0][i].StartsWith("?") && arg(labels[i]) != "").ToArray();
+            int[] types = lines[0].Select(TypeOf).ToArray();
+            int[] filtered = Enumerable.Range(0, labels.Length).Where(i => lines[0][i].StartsWith("?") && Given(arg(labels[i]), types[i])).ToArray();
             var metadata = new XElement("metadata", Enumerable.Range(0, labels.Length).Select(i => new XElement("column-definition",
                 new XElement("column-index", i + 1), new XElement("column-label", labels[i]), new XElement("column-name", labels[i]),
                 new XElement("column-type", types[i]), new XElement("column-type-name", types[i] == 91 ? "DATE" : types[i] == 4 ? "INTEGER" : "VARCHAR"))));
-            var data = new XElement("data", lines.Skip(1).Where(row => filtered.All(i => i < row.Length && row[i] == arg(labels[i])))
+            var data = new XElement("data", lines.Skip(1).Where(row => filtered.All(i => i < row.Length && Same(row[i], arg(labels[i]), types[i])))
                 .Select(row => new XElement("currentRow", Enumerable.Range(0, labels.Length).Select(i =>
                 {
                     string value = i < row.Length ? row[i] : "";

@@ -1,3 +1,4 @@
+using System;
 using draneZa;
 using raldeVik;
 using static draneZa.GeneralPurpose;
@@ -37,7 +38,7 @@ namespace solleDex
             FormVisualizer visualizer = createVisualizer();
             bool ok = ZProxy.ServiceCall(url, ws.wsName + "WS", cl.User, cl.Password, cl.Environment, extraParams, visualizer, out result, out message, out outFilters, 0);
             visualizer.Close();
-            return ok ? result.ToString() : "";
+            return ok ? Convert.ToString(result) : "";
         }
     }
 }
