@@ -161,13 +161,13 @@ namespace draneZa
                                         if (nM.Name.ToLower() == "columnvalue")
                                         {
                                             string sv = nM.InnerText;
-                                            // Column types 92 and 93 are converted from a numeric
+                                            // Column types 91, 92 and 93 are converted from a numeric
                                             // milliseconds value to a short date string. Any other
                                             // type is stored exactly as received. dt40 has one
                                             // entry per column-type tag that followed a
                                             // column-label, so k indexes both dt40 and the row's
                                             // columns in document order.
-                                            if (dt40[k] == 92 || dt40[k] == 93)
+                                            if (dt40[k] == 91 || dt40[k] == 92 || dt40[k] == 93)
                                             {
                                                 double m = 0;
                                                 if (double.TryParse(sv.Trim(), out m))
@@ -1316,9 +1316,9 @@ namespace draneZa
                         drareLor_WSMain = cp.Value;
                         s1 = s1 + "|" + drareLor_WSMain;
                     }
-                    else if (cp.Name.Length >= 15)
+                    else if (cp.Name.Length >= 20)
                     {
-                        if (cp.Name.Substring(0, 15) == "drareLor_WSMainField")
+                        if (cp.Name.Substring(0, 20) == "drareLor_WSMainField")
                         {
                             s1 = s1 + "|" + cp.Value;
                             // Values are "wordName/wsField". Add throws on a duplicate key or when
@@ -1326,7 +1326,7 @@ namespace draneZa
                             var s2 = cp.Value.Split('/');
                             drareLor_WSMainFieldsMap.Add(s2[0], s2[1]);
                         }
-                        else if (cp.Name.Substring(0, 15) == "drareLor_WSMainBookm")
+                        else if (cp.Name.Substring(0, 20) == "drareLor_WSMainBookm")
                         {
                             s1 = s1 + "|" + cp.Value;
                             var s2 = cp.Value.Split('/');
