@@ -191,7 +191,6 @@ namespace Microsoft.Office.Interop.Excel
     {
         public string Name;
         public Range Range;
-        public XlYesNoGuess HasHeaders;
     }
 
     public class WorkbookConnection
@@ -200,6 +199,5 @@ namespace Microsoft.Office.Interop.Excel
         public string Description;
         public string ConnectionString;
         public string CommandText;
-        public int lCmdtype;
     }
 }

@@ -109,7 +109,7 @@ namespace Microsoft.Office.Tools.Excel
     {
         public XlInterop.ListObject AddEx(XlInterop.XlListObjectSourceType SourceType, object Source, object LinkSource, XlInterop.XlYesNoGuess XlListObjectHasHeaders, object Destination, object TableStyleName)
         {
-            var listObject = new XlInterop.ListObject { Range = (XlInterop.Range)Source, HasHeaders = XlListObjectHasHeaders };
+            var listObject = new XlInterop.ListObject { Range = (XlInterop.Range)Source };
             Add(listObject);
             return listObject;
         }
@@ -153,8 +153,7 @@ namespace Microsoft.Office.Tools.Excel
                 Name = Name,
                 Description = Description,
                 ConnectionString = Convert.ToString(ConnectionString),
-                CommandText = Convert.ToString(CommandText),
-                lCmdtype = Convert.ToInt32(lCmdtype)
+                CommandText = Convert.ToString(CommandText)
             };
             Add(connection);
             return connection;

@@ -14,7 +14,7 @@ namespace Microsoft.Vbe.Interop
     {
         public VBComponent Add(vbext_ComponentType ComponentType)
         {
-            var component = new VBComponent { Type = ComponentType };
+            var component = new VBComponent();
             Add(component);
             return component;
         }
@@ -22,7 +22,6 @@ namespace Microsoft.Vbe.Interop
 
     public class VBComponent
     {
-        public vbext_ComponentType Type;
         public CodeModule CodeModule = new CodeModule();
     }
 

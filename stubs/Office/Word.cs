@@ -11,7 +11,7 @@ using System.Text;
 namespace Microsoft.Office.Interop.Word
 {
     public enum WdFieldType { wdFieldEmpty = -1, wdFieldMergeField = 59 }
-    public enum WdReplace { wdReplaceNone = 0, wdReplaceOne = 1, wdReplaceAll = 2 }
+    public enum WdReplace { wdReplaceNone = 0, wdReplaceOne = 1 }
     public enum WdRowHeightRule { wdRowHeightAuto = 0, wdRowHeightAtLeast = 1, wdRowHeightExactly = 2 }
     public enum WdExportFormat { wdExportFormatPDF = 17, wdExportFormatXPS = 18 }
     public enum WdSaveFormat { wdFormatDocument = 0, wdFormatDocumentDefault = 16 }
@@ -72,11 +72,6 @@ namespace Microsoft.Office.Interop.Word
         internal Documents(Application application)
         {
             this.application = application;
-        }
-
-        public int Count
-        {
-            get { return open.Count; }
         }
 
         /// <summary>A new document, a copy of the template (an open or saved document) when one is named.</summary>
@@ -159,7 +154,7 @@ namespace Microsoft.Office.Interop.Word
         public Range Content;
         public Sections Sections;
         public dynamic CustomDocumentProperties = new DocumentProperties();
-        public dynamic BuiltInDocumentProperties = new DocumentProperties("Title", "Subject", "Author", "Keywords", "Comments");
+        public dynamic BuiltInDocumentProperties = new DocumentProperties("Keywords");
         internal Application Application;
         internal Range Header, Footer;
 
@@ -420,7 +415,7 @@ namespace Microsoft.Office.Interop.Word
                 if (at < 0)
                     continue;
                 if (Replace is WdReplace && (WdReplace)Replace != WdReplace.wdReplaceNone)
-                    range.Parts[i] = (WdReplace)Replace == WdReplace.wdReplaceAll ? text.Replace(find, with) : text.Substring(0, at) + with + text.Substring(at + find.Length);
+                    range.Parts[i] = text.Substring(0, at) + with + text.Substring(at + find.Length);
                 return true;
             }
             return false;
@@ -470,14 +465,11 @@ namespace Microsoft.Office.Interop.Word
             this.range = range;
         }
 
-        /// <summary>Adds a field at the end of Range; a merge field's Text is the merge field's name.</summary>
+        /// <summary>Adds a merge field named Text at the end of Range.</summary>
         public Field Add(Range Range, object Type, object Text)
         {
-            var type = (WdFieldType)Type;
             string name = Convert.ToString(Text);
-            var field = type == WdFieldType.wdFieldMergeField
-                ? new Field(Range.Document, type, " MERGEFIELD " + name + " ", "«" + name + "»")
-                : new Field(Range.Document, type, name, "");
+            var field = new Field(Range.Document, (WdFieldType)Type, " MERGEFIELD " + name + " ", "«" + name + "»");
             Range.Parts.Add(field);
             return field;
         }
