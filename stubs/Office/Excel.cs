@@ -26,7 +26,7 @@ namespace Microsoft.Office.Interop.Excel
     {
     }
 
-    public class Cell
+    internal class Cell
     {
         public object Value;
         public object NumberFormat = "General";

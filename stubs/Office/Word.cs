@@ -193,7 +193,7 @@ namespace Microsoft.Office.Interop.Word
         }
 
         /// <summary>What a reader sees: header, body and footer.</summary>
-        public string VisibleText
+        internal string VisibleText
         {
             get { return string.Join("\n", new[] { Header.Text, Content.Text, Footer.Text }.Where(t => t != "")); }
         }
