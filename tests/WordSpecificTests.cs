@@ -243,6 +243,32 @@ namespace Tests
             Assert.Equal(new[] { "solleDex", "Segreta1", "hr_dipendenti" }, new[] { loaded.drareLor_MasterApplication, loaded.drareLor_MasterPwd, loaded.drareLor_WSMain });
             Assert.Equal(new Dictionary<string, string> { { "Nome", "hr_dipendenti.Nome" } }, loaded.drareLor_WSMainFieldsMap);
             Assert.Equal(new Dictionary<string, string> { { "Matricola", "hr_dipendenti.Matricola" }, { "Codice", "hr_dipendenti.Matricola" } }, loaded.drareLor_WSMainBookmsMap);
+
+            // A second save with fewer mappings leaves none of the first behind.
+            fields.Rows[0].Cells[1].Value = "";
+            bookmarks.Rows[1].Cells[1].Value = "";
+            master.SaveTemplateAsDRARELOR(wd, fields, bookmarks);
+            var again = new WordMaster();
+            again.LoadTemplateAsDRARELOR(wd);
+            Assert.Empty(again.drareLor_WSMainFieldsMap);
+            Assert.Equal(new Dictionary<string, string> { { "Matricola", "hr_dipendenti.Matricola" } }, again.drareLor_WSMainBookmsMap);
+        }
+
+        [Fact]
+        public void Template_settings_from_the_mapping_grids_load_back_with_a_field_used_twice_and_a_child_service_bookmark()
+        {
+            Word.Document wd = Template();
+            wd.Fields.Add(wd.Content, Word.WdFieldType.wdFieldMergeField, "Nome");
+            DataGridView services, fields, bookmarks;
+            Grids(wd, out services, out fields, out bookmarks);
+            master.drareLor_MasterApplication = "solleDex";
+            master.drareLor_WSMain = "hr_dipendenti";
+            master.SaveTemplateAsDRARELOR(wd, fields, bookmarks);
+
+            var loaded = new WordMaster();
+            loaded.LoadTemplateAsDRARELOR(wd);
+            Assert.Equal(new Dictionary<string, string> { { "Nome", "hr_dipendenti.Nome" }, { "Reparto", "hr_dipendenti.Reparto" }, { "Assunzione", "hr_dipendenti.Assunzione" } }, loaded.drareLor_WSMainFieldsMap);
+            Assert.Equal(new Dictionary<string, string> { { "Matricola", "hr_dipendenti.Matricola" }, { "Turno", "hr_turni.Turno" } }, loaded.drareLor_WSMainBookmsMap);
         }
 
         [Fact]

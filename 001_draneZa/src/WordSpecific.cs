@@ -280,7 +280,9 @@ namespace draneZa
                             sWord = sWord.Substring(0, sWord.IndexOf(' '));
                         }
 
-                        d.Tables[0].Rows.Add(new object[] { sWord, "" });
+                        // A field used in several places is listed once.
+                        if (!d.Tables[0].Rows.Cast<DataRow>().Any(r => r[0].ToString() == sWord))
+                            d.Tables[0].Rows.Add(new object[] { sWord, "" });
                     }
                 }
 
@@ -1330,9 +1332,9 @@ namespace draneZa
                         {
                             s1 = s1 + "|" + cp.Value;
                             var s2 = cp.Value.Split('/');
-                            // Bookmark targets lacking the "WSMain." prefix get it added, so they
+                            // Bookmark targets lacking a service prefix get WSMain's, so they
                             // match the qualified column names.
-                            if (s2[1].Contains(drareLor_WSMain + "."))
+                            if (s2[1].Contains("."))
                             {
                                 drareLor_WSMainBookmsMap.Add(s2[0], s2[1]);
                             }
@@ -1447,8 +1449,7 @@ namespace draneZa
                         i++;
                         try
                         {
-                            // Properties are numbered from 001 in map order. Properties with
-                            // higher numbers left from an earlier, longer save are not removed.
+                            // Properties are numbered from 001 in map order.
                             var _cdp = CDP["drareLor_WSMainField_" + i.ToString().PadLeft(3, '0')];
                             _cdp.Value = sk.Key + "/" + sk.Value;
                         }
@@ -1459,6 +1460,7 @@ namespace draneZa
                     }
                 }
 
+                var nFields = i;
                 i = 0;
                 foreach (var sk in drareLor_WSMainBookmsMap)
                 {
@@ -1475,6 +1477,15 @@ namespace draneZa
                             CDP.Add("drareLor_WSMainBookm_" + i.ToString().PadLeft(3, '0'), false, Microsoft.Office.Core.MsoDocProperties.msoPropertyTypeString, sk.Key + "/" + sk.Value);
                         }
                     }
+                }
+
+                // Properties with higher numbers, left from an earlier, longer save, are removed.
+                foreach (dynamic cp in CDP)
+                {
+                    string sName = cp.Name;
+                    if (sName.Length > 21 && int.TryParse(sName.Substring(21), out int n)
+                        && ((sName.StartsWith("drareLor_WSMainField_") && n > nFields) || (sName.StartsWith("drareLor_WSMainBookm_") && n > i)))
+                        cp.Delete();
                 }
             }
         }
