@@ -150,6 +150,32 @@ namespace Tests
         }
 
         [Fact]
+        public void Annulla_in_the_parameters_dialog_leaves_the_sheet_and_says_so()
+        {
+            Loaded(null);
+            sheet.Range["A2", Type.Missing].set_Value(Type.Missing, "vecchio");
+            var messages = Dialogs.Run(() => macro.RefreshData(1), form =>
+            {
+                if (form is raldeVik.FormParameters)
+                    Dialogs.Control<Button>(form, "buttonAnnulla").PerformClick();
+            });
+            Assert.Equal(new[] { "Esecuzione del WS annullata dall'utente" }, messages);
+            Assert.Equal("vecchio", Cell("A2"));
+        }
+
+        [Fact]
+        public void Filters_dash_on_a_service_with_a_number_parameter_fills_every_row()
+        {
+            File.WriteAllText(Path.Combine(portal.Folder, "PAY.pay_cedolini.csv"),
+                "Id:4;?Sede:12;?Anno:4\n1;TORINO;2025\n2;BARI;2025\n3;TORINO;2026\n");
+            sheet.CustomProperties.Add("Procedure", "PAY");
+            sheet.CustomProperties.Add("WS", "pay_cedolini");
+            sheet.CustomProperties.Add("Filters", "-");
+            Dialogs.Run(() => macro.RefreshData(0));
+            Assert.Equal(new[] { "1", "2", "3" }, new[] { "A2", "A3", "A4" }.Select(Cell));
+        }
+
+        [Fact]
         public void Refresh_failures_each_show_their_message()
         {
             Assert.Equal(new[] { "Questo foglio non è stato generato tramite la lettura di un WS HR Infinity" }, Dialogs.Run(() => macro.RefreshData(1)));
@@ -166,6 +192,10 @@ namespace Tests
             Cookie(new CookieLogin { User = "mrossi", Password = "sbagliata", Environment = "AZ01", PortalUrl = portal.Url });
             messages = Dialogs.Run(() => macro.RefreshData(1)).ToArray();
             Assert.Contains("Login fallita", Assert.Single(messages));
+
+            Cookie(new CookieLogin { User = "mrossi", Password = "", Environment = "AZ01", PortalUrl = portal.Url });
+            Assert.Equal(new[] { "I dati necessari per la Login non sono presenti - Impossibile procedere (anzichè effettuare il Refresh, effettuare il Load)" },
+                Dialogs.Run(() => macro.RefreshData(1)));
 
             File.Delete(CookiePath);
             Assert.Equal(new[] { "I dati necessari per la Login non sono presenti - Impossibile procedere (anzichè effettuare il Refresh, effettuare il Load)" },

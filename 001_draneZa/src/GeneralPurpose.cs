@@ -1644,9 +1644,9 @@ namespace draneZa
             {
                 bool result = true;
                 returnMessage = "";
+                Init();
                 if (!File.Exists(fileName))
                 {
-                    Init();
                     Write(fileName);
                 }
                 try

@@ -230,10 +230,10 @@ namespace Portal
             return WebRowSet(Find(name).File, arg);
         }
 
-        /// <summary>An empty date comes as 01/01/1800, the client's default.</summary>
+        /// <summary>An empty date comes as 01/01/1800, the client's default, an empty number as 0.</summary>
         private static bool Given(string value, int type)
         {
-            return value != "" && !(type == 91 && value.StartsWith("1800-01-01"));
+            return value != "" && !(type == 91 && value.StartsWith("1800-01-01")) && !(type == 4 && double.Parse(value, CultureInfo.InvariantCulture) == 0);
         }
 
         private static bool Same(string column, string value, int type)

@@ -38,6 +38,9 @@ namespace solleDex
             FormVisualizer visualizer = createVisualizer();
             bool ok = ZProxy.ServiceCall(url, ws.wsName + "WS", cl.User, cl.Password, cl.Environment, extraParams, visualizer, out result, out message, out outFilters, 0);
             visualizer.Close();
+            // Annulla nella richiesta dei parametri: nessun risultato, il foglio resta com'è
+            if (ok && result == null)
+                message = "Esecuzione del WS annullata dall'utente";
             return ok ? Convert.ToString(result) : "";
         }
     }
