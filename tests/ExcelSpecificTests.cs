@@ -88,9 +88,9 @@ namespace Tests
         [Fact]
         public void Json_array_of_objects_fills_columns_in_order_of_appearance_or_colpos()
         {
-            ExcelSpecific.TransferXMLToSheet("{\"righe\":[{\"Nome\":\"Mario\",\"Ore\":40},{\"Nome\":\"Anna\",\"Ore\":30}]}", sheet, null);
+            ExcelSpecific.TransferXMLToSheet("{\"righe\":[{\"Nome\":\"Mario\",\"Ore\":40},{\"Nome\":\"Niccolò\",\"Ore\":30}]}", sheet, null);
             Assert.Equal(new[] { "Nome", "Ore" }, Row(1, 2));
-            Assert.Equal(new[] { "Anna", "30" }, Row(3, 2));
+            Assert.Equal(new[] { "Niccolò", "30" }, Row(3, 2));
             Assert.Equal("@", sheet.Range["A2", Type.Missing].NumberFormat);
             Assert.Equal("General", sheet.Range["B2", Type.Missing].NumberFormat);
 

@@ -34,11 +34,10 @@ namespace Tests
             var ms = new MemoryStream();
             using (var zip = new GZipStream(ms, CompressionMode.Compress, true))
             {
-                byte[] bytes = Encoding.UTF8.GetBytes("<webRowSet/>");
+                byte[] bytes = Encoding.UTF8.GetBytes("Elenco sedi: Torino, Bari, Udine");
                 zip.Write(bytes, 0, bytes.Length);
             }
-            string result = DecompressString(Convert.ToBase64String(ms.ToArray()), true);
-            Assert.Equal("<webRowSet/>", result.TrimEnd('\0'));
+            Assert.Equal("Elenco sedi: Torino, Bari, Udine", DecompressString(Convert.ToBase64String(ms.ToArray()), true));
             Assert.Equal("", DecompressString(""));
         }
 
@@ -139,8 +138,11 @@ namespace Tests
         [Fact]
         public void VisioData_Refresh_keeps_the_given_metadata_and_reads_typed_columns()
         {
-            var vd = new VisioData { textRows = new[] { "Id,Padre,Nome,Cognome,Ruolo", "U1,,Mario,Rossi,(Direttore)" } };
-            vd.LoadDataCollection(",", 1, "", true, Typed("Id", "Padre", "FullName", "FullName", "Ruolo"));
+            var vd = new VisioData { textRows = new[] { "Id,Padre,Nome,Cognome,Ruolo", "U1,,Mario,Rossi,(Direttore)", "U2,U1,Acquisti", "c3,U2,Bianchi" } };
+            Assert.True(vd.LoadDataCollection(",", 1, "", true, Typed("Id", "Padre", "FullName", "FullName", "Ruolo")));
+            // Short rows are padded with empty fields.
+            Assert.Equal("", vd.dataColl[1].Ruolo);
+            Assert.Equal("", vd.dataColl[1].dataDett.Single().dataCol[4].Content);
             DataRow row = vd.dataColl[0];
             Assert.Equal("U1", row.KeyId);
             Assert.Equal("Mario Rossi", row.FullName);
@@ -205,6 +207,23 @@ namespace Tests
         }
 
         [Fact]
+        public void Direct_head_count_weighs_collaborators_by_their_own_occupation()
+        {
+            var vd = new VisioData { textRows = new[] { "Id,Padre,Nome,Ruolo,Occ", "U1,,Rossi,Impiegato,50.00", "c1,U1,Verdi,Impiegato,50.00", "c2,U1,Bianchi,Impiegato,80.00" } };
+            MetadataCollection md = Typed("Id", "Padre", "FullName", "Ruolo", "Occupazione");
+            vd.LoadDataCollection(",", 1, "", true, md);
+            vd.PopulateDettFilter("");
+            vd.dettFilterColl[0].Value = "Visualizzazione Analitica";
+            vd.PopulateOccupFilter();
+            Assert.Equal(new[] { 50f, 80f }, vd.occupFilterColl.Select(f => f.Perc));
+
+            DataRow unit = vd.dataColl[0];
+            unit.MakeDettaglioCollaboratori(new System.Collections.Generic.List<int> { 2 }, new System.Collections.Generic.List<int> { 2 },
+                5, 6, 7, 3, -1, 4, vd.dettFilterColl, vd.occupFilterColl, 0, -1, "", "", md, false, false);
+            Assert.Equal(1.3, unit.headCountDirect.Single().Stat, 3);
+        }
+
+        [Fact]
         public void MetadataCollection_Find_matches_the_template_fields_that_are_set()
         {
             MetadataCollection md = Typed("Id", "Padre", "FullName");
@@ -240,8 +259,9 @@ namespace Tests
             Assert.Equal("", pairs.GetLoginValue("NESSUNO"));
 
             var json = new BLogin();
-            Assert.True(json.ReadLoginJSon("{\"user\":\"mrossi\",\"token\":\"abc\"}"));
+            Assert.True(json.ReadLoginJSon("{\"user\":\"Niccolò Fabrè\",\"token\":\"abc\"}"));
             Assert.Equal("abc", json.GetLoginValue("TOKEN"));
+            Assert.Equal("Niccolò Fabrè", json.GetLoginValue("USER"));
             Assert.False(new BLogin().ReadLoginJSon("non json"));
         }
 

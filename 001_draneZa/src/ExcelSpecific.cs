@@ -264,7 +264,7 @@ namespace draneZa {
                 } catch {
                     if (!String.IsNullOrEmpty(xml)) {
                         try {
-                            XDocument xmlToConvert = XDocument.Load(JsonReaderWriterFactory.CreateJsonReader(Encoding.ASCII.GetBytes(xml), new System.Xml.XmlDictionaryReaderQuotas()));
+                            XDocument xmlToConvert = XDocument.Load(JsonReaderWriterFactory.CreateJsonReader(Encoding.UTF8.GetBytes(xml), new System.Xml.XmlDictionaryReaderQuotas()));
                             XMLDoc.Load(xmlToConvert.CreateReader());
                             XmlNode rootNode = XMLDoc.FirstChild;
                             if (rootNode != null) {

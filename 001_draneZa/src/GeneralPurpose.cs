@@ -94,7 +94,7 @@ namespace draneZa
                             int totalRead = zip.Read(buffer1, 0, msgLength);
                             while (totalRead > 0)
                             {
-                                buffer += Encoding.UTF8.GetString(buffer1);
+                                buffer += Encoding.UTF8.GetString(buffer1, 0, totalRead);
                                 buffer1 = (from i in Enumerable.Repeat((byte)0x20, msgLength) select i).ToArray();
                                 totalRead = zip.Read(buffer1, 0, msgLength);
                             }
@@ -448,7 +448,7 @@ namespace draneZa
                                 //Dettaglio collaboratori
                                 if (items.Length < metadataColl[0].metaColl.Count - 4)
                                 {
-                                    string[] tmpItems = new string[items.Length + (metadataColl[0].metaColl.Count - 4 - items.Length)];
+                                    string[] tmpItems = Enumerable.Repeat("", items.Length + (metadataColl[0].metaColl.Count - 4 - items.Length)).ToArray();
                                     items.CopyTo(tmpItems, 0);
                                     items = tmpItems;
                                 }
@@ -459,7 +459,7 @@ namespace draneZa
                             {
                                 if (items.Length < metadataColl[0].metaColl.Count - 4)
                                 {
-                                    string[] tmpItems = new string[items.Length + (metadataColl[0].metaColl.Count - 4 - items.Length)];
+                                    string[] tmpItems = Enumerable.Repeat("", items.Length + (metadataColl[0].metaColl.Count - 4 - items.Length)).ToArray();
                                     items.CopyTo(tmpItems, 0);
                                     items = tmpItems;
                                 }
@@ -799,6 +799,9 @@ namespace draneZa
                                     Value = "",
                                     Stat = 1
                                 };
+                                float.TryParse(sfilter, out occupFilter.Perc);
+                                if (occupFilter.Perc > 100f)
+                                    occupFilter.Perc = occupFilter.Perc / 100;
                                 occupFilterColl.Add(occupFilter);
                             }
                             else
@@ -1734,7 +1737,7 @@ namespace draneZa
                 XmlDocument doc = new XmlDocument();
                 try
                 {
-                    XDocument jsonXDoc = XDocument.Load(JsonReaderWriterFactory.CreateJsonReader(Encoding.ASCII.GetBytes(source), new XmlDictionaryReaderQuotas()));
+                    XDocument jsonXDoc = XDocument.Load(JsonReaderWriterFactory.CreateJsonReader(Encoding.UTF8.GetBytes(source), new XmlDictionaryReaderQuotas()));
                     doc.Load(jsonXDoc.CreateReader());
                     XmlNode nodeRadice = doc.FirstChild;
                     while (nodeRadice != null)
