@@ -90,7 +90,7 @@ namespace draneZa {
                                                                         DateTime dtHH = new DateTime(1970, 1, 1, 0, 0, 0, 0);
                                                                         dtHH = dtHH.AddSeconds(Math.Round(dblHH / 1000));
                                                                         DateTime DT = dtHH.ToLocalTime();
-                                                                        valoreHH = DT.ToString().Substring(0, 10);
+                                                                        valoreHH = DT.ToShortDateString();
                                                                     } catch {
                                                                         valoreHH = dblHH.ToString().Substring(0, 10);
                                                                     }

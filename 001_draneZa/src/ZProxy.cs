@@ -438,6 +438,7 @@ namespace draneZa
                                                             mname = "";
 
                                                         frm.Close();
+                                                        frm.Dispose();
                                                     }
                                                 }
                                             }
