@@ -21,6 +21,7 @@ namespace solleDex
 
             // Modal, so the macro waits until the dialog closes.
             oFrm.ShowDialog();
+            oFrm.Dispose();
         }
 
 
