@@ -187,6 +187,8 @@ namespace Tests
             string biCode = biModule.get_Lines(1, biModule.CountOfLines);
             Assert.StartsWith("Public Sub PowerQueryAdd_ExecQuery_q1()", biCode);
             Assert.Contains("tns:usws_execquery_gzip_Run", biCode);
+            Assert.Contains("http://usws_execquery_gzip.ws.localhost/", biCode);
+            Assert.Contains("Table.Column(Table2, \"\"Records\"\")", biCode);
             Assert.Contains("EstraiCSV", biCode);
         }
 
@@ -200,6 +202,11 @@ namespace Tests
             Assert.Contains("<user>mrossi</user>", clear);
             Assert.Contains("<pwd>Segreta1</pwd>", clear);
             Assert.DoesNotContain("mrossi", safe);
+
+            // A long password still fits.
+            string longPassword = "La mia password è lunga quarantacinque caratteri";
+            bytes = Convert.FromBase64String(ExcelSpecific.EncryptCredentials("mrossi", longPassword));
+            Assert.Contains("<pwd>" + longPassword + "</pwd>", Encoding.UTF8.GetString(aes.CreateDecryptor().TransformFinalBlock(bytes, 0, bytes.Length)));
         }
 
         [Fact]

@@ -122,6 +122,14 @@ namespace Tests
             var parallele = new VisioData { textRows = rows };
             parallele.LoadDataCollection(",", 1, "Forme Parallele", false, null);
             Assert.Equal(new[] { "U1_1,,Rossi", "U1_2,,Verdi", "U2,U1,Neri" }, parallele.textRows.Skip(1));
+
+            // A blank line is skipped.
+            var blank = new VisioData { textRows = new[] { "Id,Padre,Nome", "U1,,Rossi;Verdi", "", "U2,U1,Neri" } };
+            Assert.True(blank.LoadDataCollection(",", 1, "Dettaglio Parziale", false, null));
+            Assert.Equal(2, blank.dataColl.Count);
+            var blankR = new VisioData { textRows = new[] { "Id,Padre,Nome", "R1,,Rossi", "", "U2,R1,Neri" } };
+            Assert.True(blankR.LoadDataCollection(",", 1, "Forme Parallele", false, null));
+            Assert.Equal("1,,Rossi", blankR.textRows[1]);
         }
 
         private static MetadataCollection Typed(params string[] types)
@@ -272,9 +280,10 @@ namespace Tests
             Assert.Equal("", catalog.LoadCatalog("<?xml version=\"1.0\"?><services>" +
                 "<service><name>hr_ore</name><idproced>HR</idproced><description>Ore</description><source>P</source></service>" +
                 "<service><name>hr_vecchio</name><idproced>HR</idproced><description>Vecchio</description><source>disabled</source></service>" +
+                "<service><name>hr_turni</name><idproced>HR</idproced><description>Turni</description></service>" +
                 "<service><name>hr_anag</name><idproced></idproced><description>Anagrafica</description><source>P</source><urlabs>http://127.0.0.1/x</urlabs></service>" +
                 "</services>"));
-            Assert.Equal(new[] { "HR - Ore", "UNKNOWN - Anagrafica" }, catalog.collWsDescr.Select(w => w.wsKey));
+            Assert.Equal(new[] { "HR - Ore", "HR - Turni", "UNKNOWN - Anagrafica" }, catalog.collWsDescr.Select(w => w.wsKey));
             Assert.Equal("http://127.0.0.1/x", catalog.Find("UNKNOWN", "HR_ANAG").wsURLAbsolute);
             Assert.Null(catalog.Find("HR", "hr_vecchio"));
         }

@@ -277,6 +277,7 @@ namespace Tests
             DataGridView services = Grid(5);
             services.Rows.Add("1", "hr_dipendenti", "", "", "");
             services.Rows.Add("2", "hr_turni", "", "", "Turni");
+            services.Rows.Add("3", "hr_ferie");
             DataGridView fields = Grid(2);
             fields.Rows.Add("Nome", "hr_dipendenti.Nome");
             fields.Rows.Add("Vuoto", "");

@@ -52,7 +52,7 @@ namespace Tests
         public void ServiceCall_converts_date_number_and_boolean_parameters()
         {
             File.WriteAllText(Path.Combine(portal.Folder, "HR.hr_turni.csv"),
-                "Turno:12;?Giorno:91;?Ore:4;?Notturno:16\nT1;2020-01-10;8;false\nT2;2020-01-10;6;true\nT3;2020-01-11;8;true\n");
+                "Turno:12;?Giorno:91;?Ore:4;?Notturno:16\nT1;2020-01-10;8;false\nT2;2020-01-10;6;true\nT3;2020-01-11;8;true\nT4;2020-01-12;7.5;false\n");
             object result;
             string message, filters;
             Assert.True(Call("hr_turni", new[] { "10/01/2020", "8", "0" }, out result, out message, out filters), message);
@@ -62,6 +62,11 @@ namespace Tests
 
             Assert.True(Call("hr_turni", new[] { "", "8", "true" }, out result, out message, out filters), message);
             Assert.Contains("T3", (string)result);
+            Assert.DoesNotContain("T1", (string)result);
+
+            // A number with decimals is sent as it is.
+            Assert.True(Call("hr_turni", new[] { "", 7.5.ToString(), "" }, out result, out message, out filters), message);
+            Assert.Contains("T4", (string)result);
             Assert.DoesNotContain("T1", (string)result);
         }
 

@@ -520,7 +520,7 @@ namespace draneZa {
                                 string serviceBI = BIParams.ToLower() == "big" ? "usws_execquery_gzip" : "zplg_execquery_main";
                                 string soapBI = "<?xml version=\"1.0\" encoding=\"utf-8\"?>" +
                 "<SOAP-ENV:Envelope xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:SOAP-ENV=\"http://schemas.xmlsoap.org/soap/envelope/\">" +
-                "<SOAP-ENV:Body><tns:" + serviceBI + "_Run xmlns:tns = \"http://.ws.localhost/\"" +
+                "<SOAP-ENV:Body><tns:" + serviceBI + "_Run xmlns:tns = \"http://" + serviceBI + ".ws.localhost/\"" +
                 " xmlns:soap=\"http://schemas.xmlsoap.org/wsdl/soap/\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\">" +
                 "<tns:m_UserName>" + loginUser + "</tns:m_UserName>" +
                 "<tns:m_Password>" + loginPwd + "</tns:m_Password>" +
@@ -557,7 +557,7 @@ namespace draneZa {
                                 "\"    Table = Source{0}[Table],\" _" + "\r\n" +
                                 "& Chr(10) & \"    Table1 = Table{0}[Table], \" _" + "\r\n" +
                                 "& Chr(10) & \"    Table2 = Table1{0}[Table], \" _" + "\r\n" +
-                                "& Chr(10) & \"    base64 = Text.Combine(Table.Column(Table2, \"\"" + (BIParams.ToLower() == "big" ? "Records " : "return") + "\"\")), \" _" + "\r\n" +
+                                "& Chr(10) & \"    base64 = Text.Combine(Table.Column(Table2, \"\"" + (BIParams.ToLower() == "big" ? "Records" : "return") + "\"\")), \" _" + "\r\n" +
                                 "& Chr(10) & \"    gzip = Binary.FromText(base64, BinaryEncoding.Base64), \" _" + "\r\n" +
                                 "& Chr(10) & \"    xmlbin = Binary.Decompress(gzip, Compression.GZip), \" _" + "\r\n" +
                                 "& Chr(10) & \"    xml = Text.FromBinary(xmlbin), \" _" + "\r\n" +
@@ -642,8 +642,8 @@ namespace draneZa {
             string arbitraryString = System.Guid.NewGuid().ToString() + "-" + System.Guid.NewGuid().ToString() + "-" + System.Guid.NewGuid().ToString();
             Random rnd = new Random();
             int randomSep = rnd.Next(20);
-            string safeCred = arbitraryString.Substring(0, 70 - user.Length - randomSep) + userCode +
-                arbitraryString.Substring(0, randomSep) + arbitraryString.Substring(0, 40 - password.Length - randomSep) + pwdCode + arbitraryString.Substring(0, randomSep);
+            string safeCred = arbitraryString.Substring(0, Math.Max(0, 70 - user.Length - randomSep)) + userCode +
+                arbitraryString.Substring(0, randomSep) + arbitraryString.Substring(0, Math.Max(0, 40 - password.Length - randomSep)) + pwdCode + arbitraryString.Substring(0, randomSep);
             returnSafe = AEScryptBytes(safeCred, "YOUR_AES_KEY_16B");
             return returnSafe;
         }

@@ -151,7 +151,7 @@ namespace draneZa
                 string buffer = "";
                 for (int i = 0; i < textRows.Length; i++)
                 {
-                    if (!dettaglioCollsOut && i > 1 && textRows[i].Substring(0, 1).ToUpper() == "C") //Almeno 2 Header Rows
+                    if (!dettaglioCollsOut && i > 1 && textRows[i].StartsWith("C", StringComparison.OrdinalIgnoreCase)) //Almeno 2 Header Rows
                         dettaglioCollsOut = true;
                     buffer = MessageQueuing(buffer, textRows[i], "\r\n");
                     if (i > 500)
@@ -220,7 +220,7 @@ namespace draneZa
                     List<string> listTextRows = textRows.ToList();
                     bool singleRouding = false;
                     for (int kOuter = HeaderRows; kOuter < listTextRows.Count; kOuter++)
-                        if (listTextRows[kOuter].Substring(0, 1) == "R")
+                        if (listTextRows[kOuter].StartsWith("R"))
                         {
                             singleRouding = true;
                             break;
@@ -348,7 +348,7 @@ namespace draneZa
                         if (!oneFound && RespMult != "Stessa Forma")
                         {
                             for (int kOuter = HeaderRows; kOuter < listTextRows.Count; kOuter++)
-                                if (listTextRows[kOuter].Substring(0, 1) == "R")
+                                if (listTextRows[kOuter].StartsWith("R"))
                                     if (RespMult == "Forme Parallele")
                                         listTextRows[kOuter] = listTextRows[kOuter].Substring(1, listTextRows[kOuter].Length - 1);
                                     else
@@ -708,7 +708,7 @@ namespace draneZa
                             {
                                 if (idInd >= 0)
                                 {
-                                    if (dataRowDett.dataCol[idInd].Content.Substring(0, 1) == "R")
+                                    if (dataRowDett.dataCol[idInd].Content.StartsWith("R"))
                                     {
                                         if (respMult != "Dettaglio Collaboratori" && respMult != "Forme Parallele")
                                             sFilter = "CoResponsabile";
@@ -1255,7 +1255,7 @@ namespace draneZa
                                         {
                                             string fn = multiItems[k];
                                             foreach (DataRow dataRow in dataDett)
-                                                if (dataRow.dataCol[IdIndex].Content.Substring(0, 1) == "R")
+                                                if (dataRow.dataCol[IdIndex].Content.StartsWith("R"))
                                                     if (dataRow.FullName.Contains(fn))
                                                     {
                                                         CountHeadCount(dfColl, headCountFull, dataRow.dataCol[keyColumn].Content, 100);
@@ -1271,7 +1271,7 @@ namespace draneZa
                     for (int k = 0; k < dataDett.Count; k++)
                     {
                         bool include = true;
-                        if (dataDett[k].dataCol[IdIndex].Content.Substring(0, 1) == "R")
+                        if (dataDett[k].dataCol[IdIndex].Content.StartsWith("R"))
                             if (MultiRespType == "Stessa Forma")
                                 include = false;
                         if (include)
@@ -1286,7 +1286,7 @@ namespace draneZa
                                     string sfiltro = dataDett[k].dataCol[keyColumn].Content;
                                     if (string.IsNullOrEmpty(sfiltro))
                                     {
-                                        if (dataDett[k].dataCol[IdIndex].Content.Substring(0, 1) == "R")
+                                        if (dataDett[k].dataCol[IdIndex].Content.StartsWith("R"))
                                             sfiltro = "CoResponsabile";
                                         else
                                             sfiltro = "Unknown";
@@ -1518,9 +1518,11 @@ namespace draneZa
                 {
                     kOut++;
                     if (dataCol.Index == index)
+                    {
+                        result = kOut;
                         break;
+                    }
                 }
-                result = kOut;
                 return result;
             }
             private void StatisticaMake(List<DettStatistica> dsList, string key, string subkey)
@@ -1652,9 +1654,10 @@ namespace draneZa
                 {
                     Write(fileName);
                 }
+                XmlReader reader = null;
                 try
                 {
-                    XmlReader reader = XmlReader.Create(fileName);
+                    reader = XmlReader.Create(fileName);
                     while (reader.Read())
                     {
                         if (reader.NodeType == XmlNodeType.Element)
@@ -1684,11 +1687,14 @@ namespace draneZa
                             }
                         }
                     }
-                    reader.Close();
                 }
                 catch (Exception ex)
                 {
                     returnMessage = ex.Message + (ex.InnerException != null ? " - " + ex.InnerException.Message : "");
+                }
+                finally
+                {
+                    reader?.Close();
                 }
                 return result;
             }
@@ -1836,7 +1842,7 @@ namespace draneZa
 
                             nodeData.wsKey = nodeData.wsProcedure + " - " + nodeData.wsDescr;
 
-                            if (nodeData.wsSource.ToUpper() != "DISABLED")
+                            if (nodeData.wsSource?.ToUpper() != "DISABLED")
                                 collWsDescr.Add(nodeData);
                         }
                         collWsDescr.Sort();

@@ -469,8 +469,8 @@ namespace draneZa
 
                         // Main-row bookmarks are filled before the table markers are created, so
                         // bookmarks inside tables are overwritten here first and then replaced by
-                        // markers.
-                        foreach (Word.Bookmark wb in wdOut.Bookmarks)
+                        // markers. Filling a bookmark deletes it, so a copy of the list is walked.
+                        foreach (Word.Bookmark wb in wdOut.Bookmarks.Cast<Word.Bookmark>().ToList())
                         {
                             UpdateBookmark(dgvb, wdOut.Bookmarks, wb, ds, dr);
                         }
@@ -608,10 +608,11 @@ namespace draneZa
 
                                                     // Merge fields of the whole document are refreshed
                                                     // with the child row. Fields already locked by an
-                                                    // earlier pass keep the value they were given.
+                                                    // earlier pass are skipped, so they keep the value
+                                                    // they were given.
                                                     foreach (Word.Field wInF in wdOut.Fields)
                                                     {
-                                                        if (wInF.Type == Word.WdFieldType.wdFieldMergeField)
+                                                        if (wInF.Type == Word.WdFieldType.wdFieldMergeField && !wInF.Locked)
                                                         {
                                                             UpdateField(dgvf, wInF, dsInner, drInner);
                                                         }
@@ -623,14 +624,16 @@ namespace draneZa
                                                         {
                                                             foreach (Word.Field wf in hw.Range.Fields)
                                                             {
-                                                                UpdateField(dgvf, wf, dsInner, drInner);
+                                                                if (!wf.Locked)
+                                                                    UpdateField(dgvf, wf, dsInner, drInner);
                                                             }
                                                         }
                                                         foreach (Word.HeaderFooter hw in ws.Footers)
                                                         {
                                                             foreach (Word.Field wf in hw.Range.Fields)
                                                             {
-                                                                UpdateField(dgvf, wf, dsInner, drInner);
+                                                                if (!wf.Locked)
+                                                                    UpdateField(dgvf, wf, dsInner, drInner);
                                                             }
                                                         }
                                                     }
@@ -868,7 +871,7 @@ namespace draneZa
                             {
                                 if (wCl.Range.Bookmarks.Count > 0)
                                 {
-                                    foreach (Word.Bookmark wbk in wCl.Range.Bookmarks)
+                                    foreach (Word.Bookmark wbk in wCl.Range.Bookmarks.Cast<Word.Bookmark>().ToList())
                                     {
                                         // Setting the range text removes the bookmark and leaves
                                         // the literal "<<name>>" marker that PrepareDocuments
@@ -897,9 +900,10 @@ namespace draneZa
 
                 // A missing or unreadable settings file is not an error. The grids simply keep
                 // their current values.
+                XmlReader xmlRead = null;
                 try
                 {
-                    var xmlRead = XmlReader.Create(sLocalDir);
+                    xmlRead = XmlReader.Create(sLocalDir);
                     while (xmlRead.Read())
                     {
                         if (xmlRead.NodeType == XmlNodeType.Element)
@@ -954,9 +958,12 @@ namespace draneZa
                             }
                         }
                     }
-                    xmlRead.Close();
                 }
                 catch { }
+                finally
+                {
+                    xmlRead?.Close();
+                }
             }
 
             /// <summary>Read 'cookies' to populate mappings preferences - to be called AFTER metadata retrieve</summary>
@@ -971,9 +978,10 @@ namespace draneZa
                 AdditiveFileName = "";
                 var sLocalDir = Application.LocalUserAppDataPath + "\\zTOcookieWord_" + Template.Replace(".", "_") + "_" + System.Security.Principal.WindowsIdentity.GetCurrent().Name.Replace("\\", "_") + ".xml";
 
+                XmlReader xmlRead = null;
                 try
                 {
-                    var xmlRead = XmlReader.Create(sLocalDir);
+                    xmlRead = XmlReader.Create(sLocalDir);
                     while (xmlRead.Read())
                     {
                         if (xmlRead.NodeType == XmlNodeType.Element)
@@ -1053,9 +1061,12 @@ namespace draneZa
                             }
                         }
                     }
-                    xmlRead.Close();
                 }
                 catch { }
+                finally
+                {
+                    xmlRead?.Close();
+                }
             }
 
             /// <summary>Save the current 'cookies' for later retrieval</summary>
@@ -1078,7 +1089,7 @@ namespace draneZa
                 {
                     // Only rows with a child table are stored. The same "child - col/row" format
                     // is parsed by ReadParamAnte.
-                    if (!string.IsNullOrEmpty(dr.Cells[4].Value.ToString()))
+                    if (!string.IsNullOrEmpty(dr.Cells[4].Value?.ToString()))
                     {
                         xmlWrite.WriteElementString("ChildTable", dr.Cells[4].Value.ToString() + " - " + dr.Cells[0].Value.ToString() + "/" + dr.Cells[1].Value.ToString());
                     }

@@ -151,7 +151,7 @@ namespace draneZa
                     {
                         errorLog += (!string.IsNullOrEmpty(errorLog) ? "\r\n" : "") + "... settaggio del binding e dell'indirizzo ";
                         endpoint.Binding = binding;
-                        var address = new EndpointAddress(uri.Replace("?WSDL", ""));
+                        var address = new EndpointAddress(System.Text.RegularExpressions.Regex.Replace(uri, @"\?WSDL", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase));
                         endpoint.Address = address;
                     }
                 }
@@ -228,7 +228,7 @@ namespace draneZa
 
                                     string mname = "";
                                     object[] parameterListClient = null;
-                                    var collMinfo = classType.GetMethods();
+                                    var collMinfo = classType.GetMethods().OrderBy(m => m.Name != contractName.Replace("WS", metodo)).ToArray();
                                     foreach (var minfo in collMinfo)
                                     {
                                         if (minfo.Name == contractName.Replace("WS", metodo) || minfo.Name == contractName.Replace("WS", "_Run") || minfo.Name == contractName.Replace("WS", "_ExtractXML"))
@@ -305,8 +305,8 @@ namespace draneZa
                                                                     parameterListClient[paramCounter + 3] = null;
                                                                 else
                                                                 {
-                                                                    int sa;
-                                                                    Int32.TryParse(s, out sa);
+                                                                    double sa;
+                                                                    Double.TryParse(s, out sa);
                                                                     parameterListClient[paramCounter + 3] = sa;
                                                                 }
                                                                 outFilters += (paramCounter == 0 ? "" : "|") + (returnEncrypted ? collPinfo[paramCounter + 3].Name + "=" : "") + s;
@@ -401,8 +401,8 @@ namespace draneZa
                                                                             parameterListClient[paramCounter + 3] = null;
                                                                         else
                                                                         {
-                                                                            int sa;
-                                                                            Int32.TryParse(row.Cells[1].Value.ToString(), out sa);
+                                                                            double sa;
+                                                                            Double.TryParse(row.Cells[1].Value.ToString(), out sa);
                                                                             parameterListClient[paramCounter + 3] = sa;
                                                                         }
                                                                         outFilters += (paramCounter == 0 ? "" : "|") + (returnEncrypted ? collPinfo[paramCounter + 3].Name + "=" : "") + row.Cells[1].Value.ToString();
@@ -442,6 +442,7 @@ namespace draneZa
                                                     }
                                                 }
                                             }
+                                            break;
                                         }
                                     }
 

@@ -266,7 +266,6 @@ namespace Microsoft.Office.Interop.Word
         internal readonly List<object> Parts = new List<object>();
         internal readonly Document Document;
         internal Bookmark Owner;
-        internal Field ResultOf;
         public TextRetrievalMode TextRetrievalMode = new TextRetrievalMode();
 
         internal Range(Document document)
@@ -294,9 +293,6 @@ namespace Microsoft.Office.Interop.Word
             }
             set
             {
-                // A locked field keeps its result.
-                if (ResultOf != null && ResultOf.Locked)
-                    return;
                 Parts.Clear();
                 Parts.Add(value);
                 // Writing over a bookmark's text removes the bookmark and leaves the text in its place.
@@ -442,7 +438,7 @@ namespace Microsoft.Office.Interop.Word
             Type = type;
             Code = new Range(document);
             Code.InsertAfter(code);
-            Result = new Range(document) { ResultOf = this };
+            Result = new Range(document);
             Result.InsertAfter(result);
         }
 
