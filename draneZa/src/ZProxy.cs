@@ -71,9 +71,9 @@ namespace draneZa
 
             var binding = new BasicHttpBinding()
             {
-                MaxBufferPoolSize = 2147483647,
-                MaxBufferSize = 2147483647,
-                MaxReceivedMessageSize = 2147483647,
+                MaxBufferPoolSize = int.MaxValue,
+                MaxBufferSize = int.MaxValue,
+                MaxReceivedMessageSize = int.MaxValue,
                 SendTimeout = new TimeSpan(2, 0, 0)
             };
 
@@ -98,7 +98,7 @@ namespace draneZa
             var mode = MetadataExchangeClientMode.HttpGet;
 
             errorLog += (!string.IsNullOrEmpty(errorLog) ? "\r\n" : "") + "Tentativo di istanziare un 'MetadataExchangeClient' per ottenere il file di metadati del servizio";
-            var mexCLient = new MetadataExchangeClient(uriB, mode)
+            var mexClient = new MetadataExchangeClient(uriB, mode)
             {
                 ResolveMetadataReferences = false,
             };
@@ -108,19 +108,19 @@ namespace draneZa
             {
                 errorLog += (!string.IsNullOrEmpty(errorLog) ? "\r\n" : "") + "Tentativo di settare le 'NetworkCredential' del proxy ";
                 NetworkCredential myNetworkCredential = new NetworkCredential(username, password, domain);
-                mexCLient.HttpCredentials = myNetworkCredential;
+                mexClient.HttpCredentials = myNetworkCredential;
 
                 errorLog += (!string.IsNullOrEmpty(errorLog) ? "\r\n" : "") + "Tentativo di settare le 'SoapCredential' del proxy ";
                 ClientCredentials myClientCreds = new ClientCredentials();
                 myClientCreds.UserName.UserName = username;
                 myClientCreds.UserName.Password = password;
-                mexCLient.SoapCredentials = myClientCreds;
+                mexClient.SoapCredentials = myClientCreds;
             }
             MetadataSet metadata = null;
             try
             {
                 errorLog += (!string.IsNullOrEmpty(errorLog) ? "\r\n" : "") + "Tentativo di ottenere il metadataSet ";
-                metadata = mexCLient.GetMetadata();
+                metadata = mexClient.GetMetadata();
 
 
 
@@ -305,9 +305,9 @@ namespace draneZa
                                                                     parameterListClient[paramCounter + 3] = null;
                                                                 else
                                                                 {
-                                                                    double sa;
-                                                                    Double.TryParse(s, out sa);
-                                                                    parameterListClient[paramCounter + 3] = sa;
+                                                                    double number;
+                                                                    Double.TryParse(s, out number);
+                                                                    parameterListClient[paramCounter + 3] = number;
                                                                 }
                                                                 outFilters += (paramCounter == 0 ? "" : "|") + (returnEncrypted ? collPinfo[paramCounter + 3].Name + "=" : "") + s;
                                                             }
@@ -350,8 +350,8 @@ namespace draneZa
                                                         FormParameters frm = new FormParameters();
                                                         frm.DataGridViewPopulate(minfo.Name, dgv);
 
-                                                        DialogResult result1 = frm.ShowDialog();
-                                                        if (result1 == DialogResult.OK)
+                                                        DialogResult dialogResult = frm.ShowDialog();
+                                                        if (dialogResult == DialogResult.OK)
                                                         {
                                                             var paramCounter = 0;
                                                             dgv = frm.DataGridViewGet();
@@ -401,9 +401,9 @@ namespace draneZa
                                                                             parameterListClient[paramCounter + 3] = null;
                                                                         else
                                                                         {
-                                                                            double sa;
-                                                                            Double.TryParse(row.Cells[1].Value.ToString(), out sa);
-                                                                            parameterListClient[paramCounter + 3] = sa;
+                                                                            double number;
+                                                                            Double.TryParse(row.Cells[1].Value.ToString(), out number);
+                                                                            parameterListClient[paramCounter + 3] = number;
                                                                         }
                                                                         outFilters += (paramCounter == 0 ? "" : "|") + (returnEncrypted ? collPinfo[paramCounter + 3].Name + "=" : "") + row.Cells[1].Value.ToString();
                                                                     }
@@ -430,11 +430,10 @@ namespace draneZa
 
                                                             if (includeCount)
                                                             {
-                                                                bool temp = false;
-                                                                parameterListClient[collPinfo.Length - 1] = temp;
+                                                                parameterListClient[collPinfo.Length - 1] = false;
                                                             }
                                                         }
-                                                        else if (result1 == DialogResult.Abort)
+                                                        else if (dialogResult == DialogResult.Abort)
                                                             mname = "";
 
                                                         frm.Close();
