@@ -89,8 +89,7 @@ namespace draneZa {
                                                                     try {
                                                                         DateTime dtHH = new DateTime(1970, 1, 1, 0, 0, 0, 0);
                                                                         dtHH = dtHH.AddSeconds(Math.Round(dblHH / 1000));
-                                                                        DateTime DT = dtHH.ToLocalTime();
-                                                                        valoreHH = DT.ToShortDateString();
+                                                                        valoreHH = dtHH.ToLocalTime().ToShortDateString();
                                                                     } catch {
                                                                         valoreHH = dblHH.ToString().Substring(0, 10);
                                                                     }
@@ -172,11 +171,10 @@ namespace draneZa {
                                                 if (PPMTable) {
                                                     Microsoft.Office.Interop.Excel.Range rng2HH = activeWorkSheet.Range["A1", Type.Missing].get_Resize(child.ChildNodes.Count + 1, columnType.Count);
                                                     activeWorkSheet.ListObjects.AddEx(XlListObjectSourceType.xlSrcRange, rng2HH, Type.Missing, XlYesNoGuess.xlYes, Type.Missing, Type.Missing).Name = wsName;
-                                                    WorkbookConnection wConn;
                                                     string connDetails = "WORKSHEET;" + activeWorkBook.Name + "\0";
                                                     string connCommand = activeWorkBook.Name + "!" + wsName;
                                                     try {
-                                                        wConn = activeWorkBook.Connections.Add2(wsName, wsDescr, connDetails, connCommand, 7, true, true);
+                                                        activeWorkBook.Connections.Add2(wsName, wsDescr, connDetails, connCommand, 7, true, true);
                                                     } catch (Exception ex) {
                                                         MessageBox.Show(ex.Message);
                                                     }
@@ -226,12 +224,12 @@ namespace draneZa {
                                                     lineNum++;
                                                     var sHHv = "\"";
                                                     var sHHv2 = "\"\"\"\"";
-                                                    var pippo = soapHH.Replace(sHHv, sHHv2);
+                                                    var bodyHH = soapHH.Replace(sHHv, sHHv2);
                                                     vbaCode = vbaCode + "ActiveWorkbook.Queries.Add Name:=\"" + wsName + "\", Formula:= _" + "\r\n";
                                                     vbaCode = vbaCode +
                                                     "\"let\" _" + "\r\n" +
                                                     " & Chr(10) & \"    url = \"\"" + wsURL + "\"\"\"" + " & \",\" _" + "\r\n" +
-                                                    " & Chr(10) & \"    body = \"\"" + pippo + "\"\"\"" + " & \",\" _" + "\r\n" +
+                                                    " & Chr(10) & \"    body = \"\"" + bodyHH + "\"\"\"" + " & \",\" _" + "\r\n" +
                                                     " & Chr(10) & \"    Source = Xml.Tables(Web.Contents(url, \" & Chr(10) & " +
                                                     "\"             [Content=Text.ToBinary(body),Headers=[#\"\"Accept-Encoding\"\"=\"\"gzip,deflate\"\", SOAPAction=\"\"\"\"" +
                                                     ", #\"\"Content-Type\"\"=\"\"text/xml;charset=UTF-8\"\"]])),\" & Chr(10) & " +
@@ -602,41 +600,40 @@ namespace draneZa {
         }
 
         public static string DelimiterDiscover(string[] text) {
-            string ffResult = "";
+            string delimiter = "";
             if (text.Length > 0) {
                 int comma = 0;
                 int semiColon = 0;
                 int pipe = 0;
                 int minus = 0;
-                char[] delimiters = text[0].ToCharArray();
-                foreach (char numChar in delimiters) {
-                    switch (numChar) {
+                char[] charsFirstRow = text[0].ToCharArray();
+                foreach (char character in charsFirstRow) {
+                    switch (character) {
                         case ',': comma++; break;
                         case ';': semiColon++; break;
                         case '|': pipe++; break;
                         case '-': minus++; break;
                     }
                 }
-                int valueH = comma;
-                ffResult = ",";
-                if (valueH < semiColon) {
-                    valueH = semiColon;
-                    ffResult = ";";
+                int count = comma;
+                delimiter = ",";
+                if (count < semiColon) {
+                    count = semiColon;
+                    delimiter = ";";
                 }
-                if (valueH < pipe) {
-                    valueH = pipe;
-                    ffResult = "|";
+                if (count < pipe) {
+                    count = pipe;
+                    delimiter = "|";
                 }
-                if (valueH < minus) {
-                    valueH = minus;
-                    ffResult = "-";
+                if (count < minus) {
+                    count = minus;
+                    delimiter = "-";
                 }
             }
-            return ffResult;
+            return delimiter;
         }
 
         public static string EncryptCredentials(string user, string password) {
-            string returnSafe = "";
             string userCode = "<user>" + user + "</user>";
             string pwdCode = "<pwd>" + password + "</pwd>";
             string arbitraryString = System.Guid.NewGuid().ToString() + "-" + System.Guid.NewGuid().ToString() + "-" + System.Guid.NewGuid().ToString();
@@ -644,22 +641,19 @@ namespace draneZa {
             int randomSep = rnd.Next(20);
             string safeCred = arbitraryString.Substring(0, Math.Max(0, 70 - user.Length - randomSep)) + userCode +
                 arbitraryString.Substring(0, randomSep) + arbitraryString.Substring(0, Math.Max(0, 40 - password.Length - randomSep)) + pwdCode + arbitraryString.Substring(0, randomSep);
-            returnSafe = AEScryptBytes(safeCred, "YOUR_AES_KEY_16B");
-            return returnSafe;
+            return AEScryptBytes(safeCred, "YOUR_AES_KEY_16B");
         }
 
         private static string AEScryptBytes(string sToken, string Key) {
-            var textBytes = new UTF8Encoding();
             var aes = new AesManaged();
-            aes.Key = textBytes.GetBytes(Key);
+            aes.Key = Encoding.UTF8.GetBytes(Key);
             aes.Mode = CipherMode.ECB;
             aes.Padding = PaddingMode.PKCS7;
             var enc = aes.CreateEncryptor();
 
-            var encryptedBytes = Encoding.UTF8.GetBytes(sToken);
-            byte[] cryptBytes = enc.TransformFinalBlock(encryptedBytes, 0, encryptedBytes.Length);
-            string cyptedToken = Convert.ToBase64String(cryptBytes);
-            return cyptedToken;
+            var tokenBytes = Encoding.UTF8.GetBytes(sToken);
+            byte[] cryptBytes = enc.TransformFinalBlock(tokenBytes, 0, tokenBytes.Length);
+            return Convert.ToBase64String(cryptBytes);
         }
     }
 }
