@@ -101,7 +101,7 @@ namespace draneZa
                 // Collects the declared type of each column. The parse default of 1 is overwritten
                 // by TryParse, so a non-numeric type is recorded as 0 and the value is kept as raw
                 // text.
-                var dt40 = new List<int>();
+                var columnTypes = new List<int>();
 
                 // An empty or whitespace result yields a DataSet with one table, WSData, that has
                 // no columns and no rows. Callers can therefore always read Tables[0].
@@ -141,7 +141,7 @@ namespace draneZa
                                             {
                                                 var i = 1;
                                                 int.TryParse(nM2.InnerText, out i);
-                                                dt40.Add(i);
+                                                columnTypes.Add(i);
                                             }
                                         }
                                     }
@@ -163,18 +163,17 @@ namespace draneZa
                                             string sv = nM.InnerText;
                                             // Column types 91, 92 and 93 are converted from a numeric
                                             // milliseconds value to a short date string. Any other
-                                            // type is stored exactly as received. dt40 has one
+                                            // type is stored exactly as received. columnTypes has one
                                             // entry per column-type tag that followed a
-                                            // column-label, so k indexes both dt40 and the row's
+                                            // column-label, so k indexes both columnTypes and the row's
                                             // columns in document order.
-                                            if (dt40[k] == 91 || dt40[k] == 92 || dt40[k] == 93)
+                                            if (columnTypes[k] == 91 || columnTypes[k] == 92 || columnTypes[k] == 93)
                                             {
                                                 double m = 0;
                                                 if (double.TryParse(sv.Trim(), out m))
                                                 {
                                                     try
                                                     {
-                                                        DateTime dateTime;
                                                         DateTime o = new DateTime(1970, 1, 1, 0, 0, 0, 0);
                                                         // The value is read as milliseconds since 1970-01-01
                                                         // UTC and rounded to whole seconds, so 1500 becomes
@@ -182,8 +181,7 @@ namespace draneZa
                                                         // then shifts it to the machine's time zone before
                                                         // only the date part is kept.
                                                         o = o.AddSeconds(Math.Round(m / 1000));
-                                                        dateTime = o.ToLocalTime();
-                                                        sv = dateTime.ToShortDateString();
+                                                        sv = o.ToLocalTime().ToShortDateString();
                                                     }
                                                     catch
                                                     {
@@ -647,8 +645,7 @@ namespace draneZa
                                                         // which is then replaced in the new cell.
                                                         rc.Range.FormattedText = _rc.Range.FormattedText;
 
-                                                        var wRepr = wr.Cells[ir];
-                                                        var sRang = wRepr.Range.Text;
+                                                        var sRang = _rc.Range.Text;
 
                                                         // The marker name is read from the model row, not
                                                         // the new row, so it is still intact after earlier
