@@ -19,8 +19,7 @@ namespace draneZa
         {
             if (Message != null && Message != "" && Separator != "")
                 Message += Separator;
-            string buffer = Message + Queue;
-            return buffer;
+            return Message + Queue;
         }
 
         public static string ExceptionQueuing(string Message, Exception ex, string Separator)
@@ -95,7 +94,7 @@ namespace draneZa
                             while (totalRead > 0)
                             {
                                 buffer += Encoding.UTF8.GetString(buffer1, 0, totalRead);
-                                buffer1 = (from i in Enumerable.Repeat((byte)0x20, msgLength) select i).ToArray();
+                                buffer1 = Enumerable.Repeat((byte)0x20, msgLength).ToArray();
                                 totalRead = zip.Read(buffer1, 0, msgLength);
                             }
                         }
@@ -564,30 +563,26 @@ namespace draneZa
                                         dataRow.FullUOPosName = string.IsNullOrEmpty(dataRow.UOName) ? dataRow.PosName : dataRow.UOName;
                                 }
 
-                                DataColumn temp1 = new DataColumn
+                                dataRow.dataCol.Add(new DataColumn
                                 {
-                                    Index = (short)(dataRow.dataCol.Count),
+                                    Index = (short)dataRow.dataCol.Count,
                                     Content = ""
-                                };
-                                dataRow.dataCol.Add(temp1);
-                                DataColumn temp2 = new DataColumn
+                                });
+                                dataRow.dataCol.Add(new DataColumn
                                 {
-                                    Index = (short)(dataRow.dataCol.Count),
+                                    Index = (short)dataRow.dataCol.Count,
                                     Content = ""
-                                };
-                                dataRow.dataCol.Add(temp2);
-                                DataColumn temp3 = new DataColumn
+                                });
+                                dataRow.dataCol.Add(new DataColumn
                                 {
-                                    Index = (short)(dataRow.dataCol.Count),
+                                    Index = (short)dataRow.dataCol.Count,
                                     Content = ""
-                                };
-                                dataRow.dataCol.Add(temp3);
-                                DataColumn temp4 = new DataColumn
+                                });
+                                dataRow.dataCol.Add(new DataColumn
                                 {
                                     Index = 99,
                                     Content = ""
-                                };
-                                dataRow.dataCol.Add(temp4);
+                                });
                                 id = dataColl.Count;
                                 dataRow.Index = id;
                                 dataColl.Add(dataRow);
@@ -1120,12 +1115,11 @@ namespace draneZa
                 }
                 for (short i = 0; i < 4; i++)
                 {
-                    DataColumn temp = new DataColumn
+                    dataRow.dataCol.Add(new DataColumn
                     {
                         Index = (i < 3 ? (short)(Item.Length + i) : (short)99),
                         Content = (i < 3 ? "" : dataRow.FullName)
-                    };
-                    dataRow.dataCol.Add(temp);
+                    });
                 }
                 dataRow.Index = dataDett.Count;
                 dataDett.Add(dataRow);
@@ -1514,10 +1508,10 @@ namespace draneZa
             {
                 int result = -1;
                 int kOut = -1;
-                foreach (DataColumn dataCol in dataCol)
+                foreach (DataColumn column in dataCol)
                 {
                     kOut++;
-                    if (dataCol.Index == index)
+                    if (column.Index == index)
                     {
                         result = kOut;
                         break;
