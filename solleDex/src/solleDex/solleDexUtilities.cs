@@ -17,7 +17,7 @@ namespace solleDex
         {
             RefreshForm oFrm = new RefreshForm();
             // Any nonzero value turns on showing the outcome.
-            oFrm.bShowEsito = (ShowEsito == 0 ? false : true);
+            oFrm.bShowEsito = ShowEsito != 0;
 
             // Modal, so the macro waits until the dialog closes.
             oFrm.ShowDialog();
